@@ -1,3 +1,4 @@
+using PPlus;
 using PPlus.Controls;
 using System;
 using System.Collections.Generic;

@@ -7,7 +7,7 @@ using System.IO;
 using System.IO.IsolatedStorage;
 using System.Linq;
 using System.Security.Cryptography;
-using static UserInput;
+using static Gideon.UserInput;
 
 namespace Gideon
 {

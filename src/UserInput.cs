@@ -131,8 +131,8 @@ by renlatix, based on code by RedFox and BlueOwl
             // from properName below.
             while (string.IsNullOrWhiteSpace(projectName))
             {
-                ResultPrompt<string> result = PromptPlus.Input("Project name").Run();
-                string value = result.Value;
+                ResultPrompt<string> nameResult = PromptPlus.Input("Project name").Run();
+                string value = nameResult.Value;
                 if (!string.IsNullOrWhiteSpace(value))
                 {
                     properName = value;
