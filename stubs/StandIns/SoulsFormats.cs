@@ -78,14 +78,14 @@ namespace SoulsFormats
     {
         private DCX.CompressionInfo? compression;
 
-        protected static T Read<T>(string path, string magic) where T : SoulsFile, new()
+        protected static T Read<T>(string path) where T : SoulsFile, new()
         {
             var file = new T();
             byte[] data = DCX.Decompress(File.ReadAllBytes(path), out file.compression);
             using var reader = new BinaryReader(new MemoryStream(data), Encoding.UTF8);
-            if (Encoding.ASCII.GetString(reader.ReadBytes(4)) != magic)
+            if (Encoding.ASCII.GetString(reader.ReadBytes(4)) != file.Magic)
             {
-                throw new InvalidDataException($"{path} is not a {magic.TrimEnd('\0')} file.");
+                throw new InvalidDataException($"{path} is not a {file.Magic.TrimEnd('\0')} file.");
             }
             file.Deserialize(reader);
             return file;
@@ -146,7 +146,7 @@ namespace SoulsFormats
 
         protected override string Magic => "TPF\0";
 
-        public static TPF Read(string path) => Read<TPF>(path, "TPF\0");
+        public static TPF Read(string path) => Read<TPF>(path);
 
         protected override void Deserialize(BinaryReader reader)
         {
@@ -218,7 +218,7 @@ namespace SoulsFormats
 
         protected override string Magic => "BND4";
 
-        public static BND4 Read(string path) => Read<BND4>(path, "BND4");
+        public static BND4 Read(string path) => Read<BND4>(path);
 
         protected override void Deserialize(BinaryReader reader)
         {
