@@ -228,7 +228,7 @@ sutLq3uRjLMM0IeTkQO6Pv8/R7UNFtdCWwIERzH8IQ==
                 using var stream = File.OpenRead(bhdPath);
                 bhd = BHD5.Read(stream, BHD5.Game.EldenRing);
             }
-        } catch (OverflowException e) {
+        } catch (Exception e) {
             KillOodle(oodleHandle);
             return new UserInput.Message() { Code = 1, Text = $"Failed to open BHD:\n{bhdPath}\n\n{e}" };
         }
@@ -239,10 +239,11 @@ sutLq3uRjLMM0IeTkQO6Pv8/R7UNFtdCWwIERzH8IQ==
             return new UserInput.Message() { Code = 1, Text = $"Could not open the BHD file for reading." };
         }
 
-        var fs = File.OpenRead(bdtPath);
+        FileStream? fs = null;
 
         try
         {
+            fs = File.OpenRead(bdtPath);
             // complete counts matched entries, and required counts entries still needed (2 per
             // paired archive). For example, solo and map give 4, so the search stops after the
             // fourth match.
@@ -328,13 +329,12 @@ sutLq3uRjLMM0IeTkQO6Pv8/R7UNFtdCWwIERzH8IQ==
                 }
             }
             
-            KillOodle(oodleHandle);
-            
             return new UserInput.Message() { Text = $"Successfully unpacked {complete} files to mod folder." };
         }
         finally
         {
             fs?.Dispose();
+            KillOodle(oodleHandle);
         }
     }
 }

@@ -291,7 +291,7 @@ public class Deployment {
             // It is saved in the mod root, so it should be moved out before the mod is shipped.
             var wsh = Shortcut.CreateShortcut(Path.Combine(modPath, "menu", "deploy", "Gideon.exe"),
                 string.Join(" ", upstr), Path.GetFullPath(Path.Combine(modPath, "menu", "deploy")));
-            wsh.WriteToFile(Path.Combine(modPath, $"Update Gideon Project Files ({properName}).lnk"));
+            wsh.WriteToFile(Path.Combine(modPath, $"Update Gideon Project Files ({string.Concat(properName.Split(Path.GetInvalidFileNameChars()))}).lnk"));
             UserInput.Print($"Your shortcut was created in {modPath}.\r\nMove it out of the mod folder before shipping the mod.\r\n");
         }
         return new UserInput.Message();

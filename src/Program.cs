@@ -44,8 +44,8 @@ namespace Gideon
                     if (args.Contains("--project"))
                     {
                         // The value is the argument right after "--project"; if "--project" is the
-                        // last argument this index is past the end of the list and throws.
-                        projectShortcut = gideonArgs[gideonArgs.IndexOf("--project") + 1];
+                        // last argument there is none and the name stays null.
+                        projectShortcut = gideonArgs.ElementAtOrDefault(gideonArgs.IndexOf("--project") + 1);
                     }
                     // If Gideon.exe is being run directly with args corresponding to the user shortcut, run in --user mode.
                     if (args.Contains("--user"))
@@ -154,26 +154,26 @@ namespace Gideon
                         if (soloRequested && args.Contains("--solo"))
                         {
                             // As with --project, a flag given as the last argument has no
-                            // following value and throws.
-                            soloFolder = gideonArgs[gideonArgs.IndexOf("--solo") + 1];
+                            // following value and the folder stays null.
+                            soloFolder = gideonArgs.ElementAtOrDefault(gideonArgs.IndexOf("--solo") + 1);
                         }
                         bool commonRequested = deployedOptions.Contains(supportedFileTypes[1]);
                         string? commonFolder = null;
                         if (commonRequested && args.Contains("--common"))
                         {
-                            commonFolder = gideonArgs[gideonArgs.IndexOf("--common") + 1];
+                            commonFolder = gideonArgs.ElementAtOrDefault(gideonArgs.IndexOf("--common") + 1);
                         }
                         bool layoutRequested = deployedOptions.Contains(supportedFileTypes[2]);
                         string? layoutFolder = null;
                         if (layoutRequested && args.Contains("--layout"))
                         {
-                            layoutFolder = gideonArgs[gideonArgs.IndexOf("--layout") + 1];
+                            layoutFolder = gideonArgs.ElementAtOrDefault(gideonArgs.IndexOf("--layout") + 1);
                         }
                         bool mapRequested = deployedOptions.Contains(supportedFileTypes[3]);
                         string? mapFolder = null;
                         if (mapRequested && args.Contains("--map"))
                         {
-                            mapFolder = gideonArgs[gideonArgs.IndexOf("--map") + 1];
+                            mapFolder = gideonArgs.ElementAtOrDefault(gideonArgs.IndexOf("--map") + 1);
                         }
                         // A requested type with a null folder is still passed as requested, so
                         // UpdateDeployment gets both the flag and the optional folder for each

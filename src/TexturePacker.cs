@@ -58,63 +58,69 @@ namespace Gideon
             // Setup Oodle
             AssetUnpacker.GrabOodle(out nint? oodleHandle);
 
-            foreach (var file in ddsFiles)
+            try
             {
-                // Create TPF
-                TPF tpf = new TPF();
-
-                // Get MD5 hash of file
-                string md5 = GetMD5HashFromFile(file);
-
-                // Name of Texture
-                string textureName = Path.GetFileNameWithoutExtension(file);
-
-                // Deduplication is by content, not by name. The first file with a given hash (in
-                // the order Directory.GetFiles returns) is packed, and every later identical file
-                // becomes a mapping to it instead of getting its own TPF.
-                if (shadowDict.Values.Contains(md5))
+                foreach (var file in ddsFiles)
                 {
-                    // Get duplicate file name
-                    string dupeName = shadowDict.FirstOrDefault(x => x.Value == md5).Key;
+                    // Create TPF
+                    TPF tpf = new TPF();
 
-                    // This texture is identical to another texture. Do not package it, instead map it in mappings.ini
-                    if (!Program.Silent)
-                        Console.WriteLine($"{textureName} is identical to {dupeName}, adding to mappings list and not packing texture.");
+                    // Get MD5 hash of file
+                    string md5 = GetMD5HashFromFile(file);
 
-                    // Each texture name comes from a distinct file in the same folder, so each key
-                    // is new. TryAdd only guards against a repeat being added twice.
-                    mapping.TryAdd(textureName, dupeName);
+                    // Name of Texture
+                    string textureName = Path.GetFileNameWithoutExtension(file);
 
-                    continue;
+                    // Deduplication is by content, not by name. The first file with a given hash (in
+                    // the order Directory.GetFiles returns) is packed, and every later identical file
+                    // becomes a mapping to it instead of getting its own TPF.
+                    if (shadowDict.Values.Contains(md5))
+                    {
+                        // Get duplicate file name
+                        string dupeName = shadowDict.FirstOrDefault(x => x.Value == md5).Key;
+
+                        // This texture is identical to another texture. Do not package it, instead map it in mappings.ini
+                        if (!Program.Silent)
+                            Console.WriteLine($"{textureName} is identical to {dupeName}, adding to mappings list and not packing texture.");
+
+                        // Each texture name comes from a distinct file in the same folder, so each key
+                        // is new. TryAdd only guards against a repeat being added twice.
+                        mapping.TryAdd(textureName, dupeName);
+
+                        continue;
+                    }
+
+                    // Load the DDS
+                    var data = File.ReadAllBytes(file);
+
+                    // Format of the file name should be ma58_000_hkm
+                    // With the TPF Texture being HKM, mapped from ma58_000_HKM.png
+                    // This is DDS
+                    var texture = new TPF.Texture(textureName, 0x66, 0, data, TPF.TPFPlatform.PC);
+
+                    tpf.Textures.Add(texture);
+
+                    string outputFilePath = Path.Combine(targetPath, $"{textureName}.tpf.dcx");
+
+                    if (File.Exists(outputFilePath))
+                    {
+                        File.Delete(outputFilePath);
+                    }
+
+                    // Each TPF holds exactly one texture named after its file, which the archive
+                    // packers rely on when renaming or taking Textures[0].
+                    tpf.Write(outputFilePath, new SoulsFormats.DCX.DcxDfltCompressionInfo(SoulsFormats.DCX.DfltCompressionPreset.DFLT_Fastest));
+
+                    // This is recorded only after a successful write. A texture that is skipped as a
+                    // duplicate never becomes a mapping target itself.
+                    shadowDict.TryAdd(textureName, md5);
                 }
-
-                // Load the DDS
-                var data = File.ReadAllBytes(file);
-
-                // Format of the file name should be ma58_000_hkm
-                // With the TPF Texture being HKM, mapped from ma58_000_HKM.png
-                // This is DDS
-                var texture = new TPF.Texture(textureName, 0x66, 0, data, TPF.TPFPlatform.PC);
-
-                tpf.Textures.Add(texture);
-
-                string outputFilePath = Path.Combine(targetPath, $"{textureName}.tpf.dcx");
-
-                if (File.Exists(outputFilePath))
-                {
-                    File.Delete(outputFilePath);
-                }
-
-                // Each TPF holds exactly one texture named after its file, which the archive
-                // packers rely on when renaming or taking Textures[0].
-                tpf.Write(outputFilePath, new SoulsFormats.DCX.DcxDfltCompressionInfo(SoulsFormats.DCX.DfltCompressionPreset.DFLT_Fastest));
-
-                // This is recorded only after a successful write. A texture that is skipped as a
-                // duplicate never becomes a mapping target itself.
-                shadowDict.TryAdd(textureName, md5);
             }
-
-            AssetUnpacker.KillOodle(oodleHandle);
+            finally
+            {
+                // Released even when a read or write throws, so the handle never stays loaded.
+                AssetUnpacker.KillOodle(oodleHandle);
+            }
 
             // Write mappings file, pipe delim with first texture name being what we're mapping to.
             if (mapping.Count > 0)
@@ -712,7 +718,7 @@ namespace Gideon
                     var layoutFileName = Path.GetFileName(layout);
 
                     // Setup the entry
-                    var file = common.Files.Find(file => file.Name.Contains(layoutFileName));
+                    var file = common.Files.Find(file => file.Name.Split('\\', '/').Last() == layoutFileName);
 
                     if (file != null)
                     {

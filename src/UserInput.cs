@@ -127,8 +127,8 @@ by renlatix, based on code by RedFox and BlueOwl
 
             string projectName = null;
             string properName = null;
-            // The loop only exits through the break, so projectName stays null here and is derived
-            // from properName below.
+            // The loop exits through the break once the name gives a folder name, so a name made
+            // only of characters that are stripped is asked for again.
             while (string.IsNullOrWhiteSpace(projectName))
             {
                 ResultPrompt<string> nameResult = PromptPlus.Input("Project name").Run();
@@ -136,14 +136,17 @@ by renlatix, based on code by RedFox and BlueOwl
                 if (!string.IsNullOrWhiteSpace(value))
                 {
                     properName = value;
-                    break;
+                    // Removes each run of non-ASCII characters and then every whitespace character
+                    // and every character not allowed in a file name, so the folder name can differ
+                    // from the display name; for example "Mön Mod/2" becomes "MnMod2".
+                    projectName = new string(Regex.Replace(properName, @"[^\u0000-\u007F]+", string.Empty).ToCharArray().Where(c => !char.IsWhiteSpace(c) && !Path.GetInvalidFileNameChars().Contains(c)).ToArray());
+                    if (projectName.Length > 0)
+                    {
+                        break;
+                    }
                 }
                 Print("Please provide your project name.");
             }
-            // Removes each run of non-ASCII characters and then every whitespace character, so the
-            // folder name can differ from the display name; for example "Mön Mod 2" becomes
-            // "MnMod2".
-            projectName = new string(Regex.Replace(properName, @"[^\u0000-\u007F]+", string.Empty).ToCharArray().Where(c => !char.IsWhiteSpace(c)).ToArray());
             Print($"You have selected the [Project Name]: {properName} (Folder name: {projectName})\r\n        ");
             Thread.Sleep(2000);
             Print(
@@ -179,7 +182,7 @@ by renlatix, based on code by RedFox and BlueOwl
             
             // The executable path is relative, so cmd resolves it against the working directory
             // the shortcut starts in. The quotes keep the project name as one argument.
-            Shortcut.CreateShortcut("%COMSPEC%", $"/C .\\menu\\deploy\\Gideon.exe --user --project \"{projectName}\"", "").WriteToFile(Path.Combine(modPath, $"Setup UI Images ({properName}).lnk"));
+            Shortcut.CreateShortcut("%COMSPEC%", $"/C .\\menu\\deploy\\Gideon.exe --user --project \"{projectName}\"", "").WriteToFile(Path.Combine(modPath, $"Setup UI Images ({string.Concat(properName.Split(Path.GetInvalidFileNameChars()))}).lnk"));
 
             Print(
                 $"\r\nYou have selected the [Mod Folder]: {modPath}\r\n");

@@ -15,7 +15,8 @@ public record Run(int ExitCode, string Out, string Err);
 public static class Harness
 {
     public const string Project = "MnMod2";
-    public const string DisplayName = "Mön Mod 2";
+    // The slash is stripped from the folder name and from the shortcuts' file names.
+    public const string DisplayName = "Mön Mod/2";
 
     private static readonly string RepoRoot = Metadata("RepoRoot");
     private static readonly string Configuration = Metadata("Configuration");

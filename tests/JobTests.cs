@@ -26,9 +26,9 @@ public class JobTests
             Assert.Equal(new[] { original, replaced }.Order(), Directory.GetFiles(folder, "*.tpf.dcx").Select(f => Path.GetFileName(f)[..^8]).Order());
         }
         Assert.Equal(new[] { "01_Common_Icon_01.layout", "Mine.layout" }, Directory.GetFiles(Path.Combine(project, "layout")).Select(Path.GetFileName).Order());
-        string setupLink = Encoding.Unicode.GetString(File.ReadAllBytes(Path.Combine(Wizard.Mod, $"Setup UI Images ({DisplayName}).lnk")));
+        string setupLink = Encoding.Unicode.GetString(File.ReadAllBytes(Path.Combine(Wizard.Mod, "Setup UI Images (Mön Mod2).lnk")));
         Assert.Contains($"--user --project \"{Project}\"", setupLink);
-        string updateLink = Encoding.Unicode.GetString(File.ReadAllBytes(Path.Combine(Wizard.Mod, $"Update Gideon Project Files ({DisplayName}).lnk")));
+        string updateLink = Encoding.Unicode.GetString(File.ReadAllBytes(Path.Combine(Wizard.Mod, "Update Gideon Project Files (Mön Mod2).lnk")));
         Assert.Contains($"--project \"{Project}\" --solo \"{Path.Combine(Wizard.Sources, "solo")}\" --common", updateLink);
     }
 
