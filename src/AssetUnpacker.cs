@@ -138,7 +138,7 @@ sutLq3uRjLMM0IeTkQO6Pv8/R7UNFtdCWwIERzH8IQ==
     public static UserInput.Message CreateAssets(string modPath, bool unpackSolo, bool unpackCommon, bool unpackLayout, bool unpackMap) {
         string tpfbhdPath = Path.Combine(modPath, "menu", "hi", "00_Solo.tpfbhd");
         string tpfbdtPath = Path.Combine(modPath, "menu", "hi", "00_Solo.tpfbdt");
-        string mapTpfPath = Path.Combine(modPath, "menu", "hi", "01_common.tpf.dcx");
+        string commonTpfPath = Path.Combine(modPath, "menu", "hi", "01_common.tpf.dcx");
         string layoutPath = Path.Combine(modPath, "menu", "hi", "01_common.sblytbnd.dcx");
         string mapTpfbhdPath = Path.Combine(modPath, "menu", "71_maptile.tpfbhd");
         string mapTpfbdtPath = Path.Combine(modPath, "menu", "71_maptile.tpfbdt");
@@ -160,7 +160,7 @@ sutLq3uRjLMM0IeTkQO6Pv8/R7UNFtdCWwIERzH8IQ==
             unpackingSolo = true;
         }
 
-        if (!File.Exists(mapTpfPath) && unpackCommon) {
+        if (!File.Exists(commonTpfPath) && unpackCommon) {
             unpackingCommon = true;
         }
 
@@ -252,7 +252,7 @@ sutLq3uRjLMM0IeTkQO6Pv8/R7UNFtdCWwIERzH8IQ==
             ulong tpfbdtHash = ComputeHash(archiveSoloBdtPath, BHD5.Game.EldenRing);
             ulong tpfbhdHash = ComputeHash(archiveSoloBhdPath, BHD5.Game.EldenRing);
             ulong layoutHash = ComputeHash(archiveCommonLayoutPath, BHD5.Game.EldenRing);
-            ulong mapTpfHash = ComputeHash(archiveCommonPath, BHD5.Game.EldenRing);
+            ulong commonTpfHash = ComputeHash(archiveCommonPath, BHD5.Game.EldenRing);
             ulong tpfbdtMapHash = ComputeHash(archiveMapBdtPath, BHD5.Game.EldenRing);
             ulong tpfbhdMapHash = ComputeHash(archiveMapBhdPath, BHD5.Game.EldenRing);
             
@@ -292,11 +292,11 @@ sutLq3uRjLMM0IeTkQO6Pv8/R7UNFtdCWwIERzH8IQ==
                         }
                     }
                     if (unpackingCommon) {
-                        if (fileHeader.FileNameHash == mapTpfHash)
+                        if (fileHeader.FileNameHash == commonTpfHash)
                         {
                             complete++;
-                            Directory.CreateDirectory(Path.GetDirectoryName(mapTpfPath)!);
-                            File.WriteAllBytes(mapTpfPath, fileHeader.ReadFile(fs));
+                            Directory.CreateDirectory(Path.GetDirectoryName(commonTpfPath)!);
+                            File.WriteAllBytes(commonTpfPath, fileHeader.ReadFile(fs));
                         }
                     }
                     if (unpackingLayout) {

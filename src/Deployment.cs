@@ -238,42 +238,42 @@ public class Deployment {
         
         
         // project.ini holds properName on line one, then one line per kind that got a folder.
-        List<string> text = new() { properName };
-        List<string> upstr = new() { };
+        List<string> iniLines = new() { properName };
+        List<string> shortcutArgs = new() { };
         
         // These become the shortcut's arguments. Each path is wrapped in quotes so folders with
         // spaces stay a single argument. A path that itself contains a quote would split.
-        upstr.Add("--project");
-        upstr.Add("\"" + projectName + "\"");
+        shortcutArgs.Add("--project");
+        shortcutArgs.Add("\"" + projectName + "\"");
 
         if (solo.Value && soloSrcPath != null) {
-            upstr.Add("--solo");
-            upstr.Add("\"" + soloSrcPath + "\"");
-            text.Add("solo");
+            shortcutArgs.Add("--solo");
+            shortcutArgs.Add("\"" + soloSrcPath + "\"");
+            iniLines.Add("solo");
         }
 
         if (common.Value && commonSrcPath != null) {
-            upstr.Add("--common");
-            upstr.Add("\"" + commonSrcPath + "\"");
-            text.Add("common");
+            shortcutArgs.Add("--common");
+            shortcutArgs.Add("\"" + commonSrcPath + "\"");
+            iniLines.Add("common");
         }
 
         if (layout.Value && layoutSrcPath != null) {
-            upstr.Add("--layout");
-            upstr.Add("\"" + layoutSrcPath + "\"");
-            text.Add("layout");
+            shortcutArgs.Add("--layout");
+            shortcutArgs.Add("\"" + layoutSrcPath + "\"");
+            iniLines.Add("layout");
         }
         
         if (map.Value && mapSrcPath != null) {
-            upstr.Add("--map");
-            upstr.Add("\"" + mapSrcPath + "\"");
-            text.Add("map");
+            shortcutArgs.Add("--map");
+            shortcutArgs.Add("\"" + mapSrcPath + "\"");
+            iniLines.Add("map");
         }
 
         // Count > 1 means at least one kind was deployed. With none, nothing is written and no
         // shortcut is offered.
-        if (text.Count > 1) {
-            File.WriteAllLines(Path.Combine(modPath, "menu", "deploy", "projects" , projectName, "project.ini"), text);
+        if (iniLines.Count > 1) {
+            File.WriteAllLines(Path.Combine(modPath, "menu", "deploy", "projects" , projectName, "project.ini"), iniLines);
             // Stores the minimum time as the last update, so the project counts as never updated
             // by a shortcut run.
             File.WriteAllText(Path.Combine(modPath, "menu", "deploy", "projects" , projectName, "last-update.txt"),
@@ -290,7 +290,7 @@ public class Deployment {
             // The shortcut runs Gideon.exe from menu/deploy with that folder as working directory.
             // It is saved in the mod root, so it should be moved out before the mod is shipped.
             var wsh = Shortcut.CreateShortcut(Path.Combine(modPath, "menu", "deploy", "Gideon.exe"),
-                string.Join(" ", upstr), Path.GetFullPath(Path.Combine(modPath, "menu", "deploy")));
+                string.Join(" ", shortcutArgs), Path.GetFullPath(Path.Combine(modPath, "menu", "deploy")));
             wsh.WriteToFile(Path.Combine(modPath, $"Update Gideon Project Files ({string.Concat(properName.Split(Path.GetInvalidFileNameChars()))}).lnk"));
             UserInput.Print($"Your shortcut was created in {modPath}.\r\nMove it out of the mod folder before shipping the mod.\r\n");
         }

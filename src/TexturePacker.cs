@@ -27,7 +27,7 @@ namespace Gideon
         public static Message PackTexturesForDeployment(string modPath, string targetPath, string ddsPath)
         {
             // Keep a dict with {filename}: {MD5hash}
-            Dictionary<string, string> shadowDict = new Dictionary<string, string>();
+            Dictionary<string, string> packedHashes = new Dictionary<string, string>();
 
             // There may be texture names which map to the same name as another texture, we want to not pack these but register their name's in the mapping i.e
             // HKM|ma58_153 where ma58_153 is an override to HKM with the same texture, in this case we need to add HKM|ma58_153 to the mappings.ini
@@ -74,10 +74,10 @@ namespace Gideon
                     // Deduplication is by content, not by name. The first file with a given hash (in
                     // the order Directory.GetFiles returns) is packed, and every later identical file
                     // becomes a mapping to it instead of getting its own TPF.
-                    if (shadowDict.Values.Contains(md5))
+                    if (packedHashes.Values.Contains(md5))
                     {
                         // Get duplicate file name
-                        string dupeName = shadowDict.FirstOrDefault(x => x.Value == md5).Key;
+                        string dupeName = packedHashes.FirstOrDefault(x => x.Value == md5).Key;
 
                         // This texture is identical to another texture. Do not package it, instead map it in mappings.ini
                         if (!Program.Silent)
@@ -113,7 +113,7 @@ namespace Gideon
 
                     // This is recorded only after a successful write. A texture that is skipped as a
                     // duplicate never becomes a mapping target itself.
-                    shadowDict.TryAdd(textureName, md5);
+                    packedHashes.TryAdd(textureName, md5);
                 }
             }
             finally
@@ -249,7 +249,7 @@ namespace Gideon
                 {
                     // Check if we're packing up a new name i.e we want to replace ma58_153.tpf.dcx entry with another entry's data, but the same name
                     // Determine file names
-                    var destNameWithPath = Path.GetFileName(destTexture);
+                    var destFileName = Path.GetFileName(destTexture);
 
                     // Splitting at the first dot strips both extensions, e.g. "ma58_153.tpf.dcx"
                     // -> "ma58_153". A name containing an extra dot would be cut short.
@@ -289,7 +289,7 @@ namespace Gideon
                     }
 
                     // Setup our destName for TPF entries, doesn't actually matter too much we'll use the same path structure as DarkScript
-                    var savename = $"00_Solo\\{destNameWithPath}";
+                    var savename = $"00_Solo\\{destFileName}";
 
                     // Setup the entry
                     var file = solo.Files.Find(file => file.Name == savename);
@@ -429,7 +429,7 @@ namespace Gideon
                 {
                     // Check if we're packing up a new name i.e we want to replace ma58_153.tpf.dcx entry with another entry's data, but the same name
                     // Determine file names
-                    var destNameWithPath = Path.GetFileName(destTexture);
+                    var destFileName = Path.GetFileName(destTexture);
 
                     // Same name stripping as the Solo packer: "ma58_000_hkm.tpf.dcx" ->
                     // "ma58_000_hkm".
@@ -464,7 +464,7 @@ namespace Gideon
                     }
 
                     // Setup our destName for TPF entries, doesn't actually matter too much we'll use the same path structure as DarkScript
-                    var savename = $@"71_MapTile\{destNameWithPath}";
+                    var savename = $@"71_MapTile\{destFileName}";
 
                     // Setup the entry
                     var file = maptile.Files.Find(file => file.Name == savename);
@@ -661,7 +661,7 @@ namespace Gideon
         {
             string targetDCX = Path.Combine(modPath, "menu", "hi", "01_common.sblytbnd.dcx");
 
-            string texPath = Path.Combine(modPath, "menu", "deploy", "projects", projectName, "layout");
+            string layoutsPath = Path.Combine(modPath, "menu", "deploy", "projects", projectName, "layout");
 
             if (!File.Exists(targetDCX))
             {
@@ -672,7 +672,7 @@ namespace Gideon
                 };
             }
 
-            if (!Directory.Exists(texPath))
+            if (!Directory.Exists(layoutsPath))
             {
                 return new Message
                 {
@@ -682,7 +682,7 @@ namespace Gideon
             }
 
             // Gather all layouts
-            string[] layouts = Directory.GetFiles(texPath, "*.layout");
+            string[] layouts = Directory.GetFiles(layoutsPath, "*.layout");
 
             if (layouts.Length == 0)
             {
