@@ -141,16 +141,16 @@ public class Deployment {
     {
         var initiated = commonSrcPath != null || soloSrcPath != null || layoutSrcPath != null || mapSrcPath != null;
         var defaults = new List<Deployments>();
-        if (solo.HasValue && (bool)solo) {
+        if (solo == true) {
             defaults.Add(Deployments.Solo);
         }
-        if (common.HasValue && (bool)common) {
+        if (common == true) {
             defaults.Add(Deployments.Common);
         }
-        if (layout.HasValue && (bool)layout) {
+        if (layout == true) {
             defaults.Add(Deployments.Layout);
         }
-        if (map.HasValue && (bool)map)
+        if (map == true)
         {
             defaults.Add(Deployments.MapTile);
         }

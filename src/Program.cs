@@ -64,7 +64,7 @@ namespace Gideon
                         // Until a codename is found in project.ini, the display name is the folder
                         // name itself.
                         projectName = projectShortcut;
-                        string deployedProject = Path.Combine(Path.Combine(Path.Combine(baseFolder, "menu", "deploy", "projects", projectShortcut)), "project.ini");
+                        string deployedProject = Path.Combine(baseFolder, "menu", "deploy", "projects", projectShortcut, "project.ini");
                         if (!File.Exists(deployedProject))
                         {
                             UserInput.PrintLogo();
@@ -126,7 +126,7 @@ namespace Gideon
                             Thread.Sleep(2000);
                         }
                         projectName = projectShortcut;
-                        string deployedProject = Path.Combine(Path.Combine(Path.Combine(baseFolder, "menu", "deploy", "projects", projectShortcut)), "project.ini");
+                        string deployedProject = Path.Combine(baseFolder, "menu", "deploy", "projects", projectShortcut, "project.ini");
                         if (!File.Exists(deployedProject))
                         {
                             UserInput.PrintLogo();

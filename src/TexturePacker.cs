@@ -272,9 +272,9 @@ namespace Gideon
                         {
                             // Only textures named exactly like the source file are renamed. Any
                             // others inside the TPF keep their names.
-                            if (tex.Name == (srcNameNoExt ?? ""))
+                            if (tex.Name == srcNameNoExt)
                             {
-                                tex.Name = destNameNoExt ?? "";
+                                tex.Name = destNameNoExt;
                             }
                             return tex;
                         }).ToList();
@@ -447,9 +447,9 @@ namespace Gideon
                         // Replace all textures with new texture name
                         tpf.Textures = tpf.Textures.Select(tex =>
                         {
-                            if (tex.Name == (srcNameNoExt ?? ""))
+                            if (tex.Name == srcNameNoExt)
                             {
-                                tex.Name = destNameNoExt ?? "";
+                                tex.Name = destNameNoExt;
                             }
                             return tex;
                         }).ToList();

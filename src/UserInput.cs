@@ -172,8 +172,7 @@ by renlatix, based on code by RedFox and BlueOwl
             // overwritten.
             foreach (var file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory))
             {
-                string dest;
-                dest = Path.Combine(deployTarget, Path.GetFileName(file));
+                string dest = Path.Combine(deployTarget, Path.GetFileName(file));
                 File.Copy(file, dest, overwrite: true);
             }
             // Writes an empty Gideon.ini and replaces any existing content.
@@ -221,7 +220,7 @@ by renlatix, based on code by RedFox and BlueOwl
                 );
             }
 
-            string projectFolderPath = Path.Combine(Path.Combine(modPath, "menu", "deploy"), "projects", projectName);
+            string projectFolderPath = Path.Combine(modPath, "menu", "deploy", "projects", projectName);
             // An archive is processed only when it is listed in the settings and its source folder
             // exists in the project, so a missing folder skips it silently.
             bool isSolo = projectSettings.Contains("solo") && Directory.Exists(Path.Combine(projectFolderPath, "solo"));
