@@ -1,10 +1,7 @@
 using SoulsFormats;
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.ComponentModel.DataAnnotations;
 using System.IO;
-using System.IO.IsolatedStorage;
 using System.Linq;
 using System.Security.Cryptography;
 using static Gideon.UserInput;
